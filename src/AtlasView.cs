@@ -289,13 +289,13 @@ public sealed class AtlasView : Grid, IDisposable {
                 // z / 22 is integer division, so the river curve shifts in steps of 22 blocks.
                 pixels += Math.Abs(x + Math.Sin(z / 22) * 25) < 12 ? "3f6586" : Math.Abs(x + 45) < 2 || Math.Abs(z - 30) < 2 ? "968568" : "5c7543";
             }
-            tiles.Add(new { x = tx, z = tz, pixels });
+            tiles.Add(new { cx = tx, cz = tz, colors = pixels });
         }
         markers = [
             new(1, "Наш город", "Здесь строим вместе.", Dims[0], 50, 64, -25, "Builder_1", "public", true, []),
             new(2, "Портал домой", "Вход в Ад.", Dims[0], -55, 65, 50, "Wanderer_2", "selected", false, [])
         ];
-        map.Load(JsonSerializer.SerializeToElement(new { tiles, markers = new[] { new { player = "Builder_1", uuid = (string?)null, x = 10, z = -10 }, new { player = "Wanderer_2", uuid = (string?)null, x = -40, z = -55 } } }));
+        map.Load(JsonSerializer.SerializeToElement(new { tiles, players = new[] { new { nick = "Builder_1", uuid = (string?)null, x = 10, z = -10 }, new { nick = "Wanderer_2", uuid = (string?)null, x = -40, z = -55 } } }));
         List();
         status.Text = "Исследованные места вашего мира. Описание — при наведении.";
     }
