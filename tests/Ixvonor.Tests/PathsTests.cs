@@ -1,6 +1,6 @@
 namespace Ixvonor.Launcher.Tests;
 
-public class PathsTests
+public partial class PathsTests
 {
     [Fact]
     public void HomeLiesUnderTheTestFolder() => Assert.StartsWith(TestEnvironment.Data, Paths.Home);

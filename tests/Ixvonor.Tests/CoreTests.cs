@@ -1,0 +1,201 @@
+using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+
+namespace Ixvonor.Launcher.Tests;
+
+public partial class PathsTests
+{
+    [Fact]
+    public void SafeRefusesAnEscapeAndAcceptsNested()
+    {
+        var root = TestEnvironment.Temp();
+        Assert.Throws<InvalidDataException>(() => Paths.Safe(root, "../x"));
+        Assert.Throws<InvalidDataException>(() => Paths.Safe(root, Path.Combine(TestEnvironment.Temp(), "x")));
+        Assert.Equal(Path.Combine(root, "a", "b", "c"), Paths.Safe(root, "a/b/c"));
+    }
+
+    static string Zip(params (string Name, int Size)[] entries)
+    {
+        var zip = Path.Combine(TestEnvironment.Temp(), "test.zip");
+        using var archive = ZipFile.Open(zip, ZipArchiveMode.Create);
+        foreach (var (name, size) in entries)
+        {
+            using var stream = archive.CreateEntry(name).Open();
+            stream.Write(new byte[size]);
+        }
+        return zip;
+    }
+
+    [Fact]
+    public void ExtractRefusesMoreThanTheCap() =>
+        Assert.Throws<InvalidDataException>(() => Paths.Extract(Zip(("a", 600), ("b", 600)), TestEnvironment.Temp(), 1000));
+
+    [Fact]
+    public void ExtractRefusesAnEntryLeavingTheFolder()
+    {
+        var folder = Path.Combine(TestEnvironment.Temp(), "inside");
+        Assert.Throws<InvalidDataException>(() => Paths.Extract(Zip(("../evil", 10)), folder, 1000));
+        Assert.False(File.Exists(Path.Combine(folder, "../evil")));
+    }
+}
+
+public class DownloadTests
+{
+    /// <summary>Answers every request with the same body, on 127.0.0.1.</summary>
+    sealed class Site : IDisposable
+    {
+        readonly HttpListener listener = new();
+        int requests;
+        public int Requests => Volatile.Read(ref requests);
+        public string Url { get; } = $"http://127.0.0.1:{TestEnvironment.FreePort()}/";
+
+        public Site(byte[] body)
+        {
+            listener.Prefixes.Add(Url);
+            listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    HttpListenerContext context;
+                    try { context = await listener.GetContextAsync(); } catch { return; }
+                    Interlocked.Increment(ref requests);
+                    context.Response.ContentLength64 = body.Length;
+                    await context.Response.OutputStream.WriteAsync(body);
+                    context.Response.Close();
+                }
+            });
+        }
+
+        public void Dispose() => listener.Close();
+    }
+
+    static readonly byte[] Body = Encoding.UTF8.GetBytes("the file the catalog lists");
+    static string Sha(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
+
+    [Fact]
+    public async Task GoodFileIsDownloadedThenKept()
+    {
+        using var site = new Site(Body);
+        var path = Path.Combine(TestEnvironment.Temp(), "a/file.jar");
+        await Download.FileAsync(site.Url + "file.jar", path, Sha(Body), Body.Length, null, default);
+        await Download.FileAsync(site.Url + "file.jar", path, Sha(Body), Body.Length, null, default);
+        Assert.Equal(Body, File.ReadAllBytes(path));
+        Assert.Equal(1, site.Requests);
+    }
+
+    [Fact]
+    public async Task WrongHashLeavesNothing()
+    {
+        using var site = new Site(Body);
+        var path = Path.Combine(TestEnvironment.Temp(), "file.jar");
+        await Assert.ThrowsAsync<InvalidDataException>(() => Download.FileAsync(site.Url, path, Sha([1]), Body.Length, null, default));
+        Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(path)!));
+    }
+
+    [Fact]
+    public async Task OverlongBodyIsRefused()
+    {
+        using var site = new Site(Body);
+        var path = Path.Combine(TestEnvironment.Temp(), "file.jar");
+        await Assert.ThrowsAsync<InvalidDataException>(() => Download.FileAsync(site.Url, path, Sha(Body[..10]), 10, null, default));
+        Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(path)!));
+    }
+
+    [Fact]
+    public void ValidateRefusesABadEntry()
+    {
+        var sha = new string('a', 64);
+        Assert.Throws<InvalidDataException>(() => Download.Validate("files/a.jar", sha, 1));
+        Assert.Throws<InvalidDataException>(() => Download.Validate("https://example.invalid/a.jar", sha.ToUpperInvariant(), 1));
+        Assert.Throws<InvalidDataException>(() => Download.Validate("https://example.invalid/a.jar", sha, 0));
+    }
+}
+
+public class SignedCatalogTests
+{
+    static readonly Lazy<string> Pem = new(() =>
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+        {
+            var pem = Path.Combine(dir.FullName, "stubs/site/data/catalog-key.pem");
+            if (File.Exists(pem)) return File.ReadAllText(pem);
+        }
+        throw new FileNotFoundException("stubs/site/data/catalog-key.pem");
+    });
+
+    internal static string Sign(string catalog)
+    {
+        using var key = ECDsa.Create();
+        key.ImportFromPem(Pem.Value);
+        var signature = key.SignData(Encoding.UTF8.GetBytes(catalog), HashAlgorithmName.SHA256);
+        return JsonSerializer.Serialize(new { catalog, signature = Convert.ToBase64String(signature) });
+    }
+
+    static BuildSpec Build(string id) => new(id, "Main", "", "1", "1.21", "0.16", "main",
+        new RuntimeSpec(21, "https://example.invalid/java.zip", new string('b', 64), 100),
+        [new FileSpec("mods/a.jar", "https://example.invalid/a.jar", new string('c', 64), 10)]);
+
+    internal static string Catalog(string version = "1.0.0", string exeSha256 = "", int schema = 1, params string[] ids) =>
+        JsonSerializer.Serialize(new Catalog(schema, "2025-01-01T00:00:00Z",
+            new ReleaseSpec(version, "https://example.invalid/launcher.zip", new string('d', 64), 100, exeSha256.Length > 0 ? exeSha256 : new string('e', 64)),
+            (ids.Length > 0 ? ids : ["main"]).Select(Build).ToArray()), Api.Json);
+
+    [Fact]
+    public void ReadAcceptsASignedCatalog() => Assert.Equal("main", SignedCatalog.Read(Sign(Catalog())).Builds.Single().Id);
+
+    [Fact]
+    public void ReadRefusesAChangedByte()
+    {
+        var envelope = Sign(Catalog()).Replace("2025-01-01", "2025-01-02");
+        Assert.Contains("Подпись", Assert.Throws<InvalidDataException>(() => SignedCatalog.Read(envelope)).Message);
+    }
+
+    [Fact]
+    public void ReadRefusesAnUnknownSchemaAndARepeatedBuild()
+    {
+        Assert.Throws<InvalidDataException>(() => SignedCatalog.Read(Sign(Catalog(schema: 2))));
+        Assert.Throws<InvalidDataException>(() => SignedCatalog.Read(Sign(Catalog(ids: ["main", "main"]))));
+    }
+}
+
+public class UpdaterTests
+{
+    static readonly string Root = Path.Combine(Paths.Home, "launcher");
+    static readonly byte[] Exe = Encoding.UTF8.GetBytes("signed launcher");
+
+    /// <summary>Writes active.json for version and an exe at its release path; the signed hash is that of Exe.</summary>
+    static void Install(string version, byte[] exe)
+    {
+        var envelope = SignedCatalogTests.Sign(SignedCatalogTests.Catalog(version, Convert.ToHexStringLower(SHA256.HashData(Exe))));
+        SignedCatalog.Read(envelope);  // the catalog itself is sound, so only the checks under test can refuse it
+        var release = Path.Combine(Root, "releases", version);
+        Directory.CreateDirectory(release);
+        File.WriteAllBytes(Path.Combine(release, "Ixvonor.exe"), exe);
+        Paths.Atomic(Path.Combine(Root, "active.json"), envelope);
+    }
+
+    // Neither case may reach Process.Start: the exe is not executable, and Dispatch must stop before.
+    [Fact]
+    public void DispatchKeepsTheRunningLauncher()
+    {
+        Install(Updater.Version, Exe);
+        Assert.False(Updater.Dispatch([]));
+        Install("999.0.0", Encoding.UTF8.GetBytes("some other exe"));
+        Assert.False(Updater.Dispatch([]));
+    }
+
+    [Fact]
+    public void MarkReadyWritesOnlyInsideTheLauncherFolder()
+    {
+        Directory.CreateDirectory(Root);
+        Assert.Throws<InvalidDataException>(() => Updater.MarkReady(["--ready", Path.Combine(TestEnvironment.Temp(), "ready-x.txt")]));
+        var ready = Path.Combine(Root, "ready-x.txt");
+        Updater.MarkReady(["--managed", "--ready", ready]);
+        Assert.Equal(Updater.Version, File.ReadAllText(ready));
+    }
+}
