@@ -12,7 +12,7 @@ public static class Download
     public static void Validate(string url, string sha256, long size)
     {
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https") ||
-            !Regex.IsMatch(sha256, "^[a-f0-9]{64}$") || size <= 0)
+            !Regex.IsMatch(sha256 ?? "", "^[a-f0-9]{64}$") || size <= 0)
             throw new InvalidDataException("Некорректный файл в каталоге: " + url);
     }
 

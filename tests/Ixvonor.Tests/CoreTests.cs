@@ -166,27 +166,35 @@ public class SignedCatalogTests
 public class UpdaterTests
 {
     static readonly string Root = Path.Combine(Paths.Home, "launcher");
-    static readonly byte[] Exe = Encoding.UTF8.GetBytes("signed launcher");
-
-    /// <summary>Writes active.json for version and an exe at its release path; the signed hash is that of Exe.</summary>
-    static void Install(string version, byte[] exe)
+    /// <summary>Writes a signed active.json for version, naming signed's hash, and exe at its release path.</summary>
+    static void Install(string version, byte[] exe, byte[] signed)
     {
-        var envelope = SignedCatalogTests.Sign(SignedCatalogTests.Catalog(version, Convert.ToHexStringLower(SHA256.HashData(Exe))));
-        SignedCatalog.Read(envelope);  // the catalog itself is sound, so only the checks under test can refuse it
+        var envelope = SignedCatalogTests.Sign(SignedCatalogTests.Catalog(version, Convert.ToHexStringLower(SHA256.HashData(signed))));
         var release = Path.Combine(Root, "releases", version);
         Directory.CreateDirectory(release);
-        File.WriteAllBytes(Path.Combine(release, "Ixvonor.exe"), exe);
+        var file = Path.Combine(release, "Ixvonor.exe");
+        File.WriteAllBytes(file, exe);
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(file, (UnixFileMode)0b111_101_101);
         Paths.Atomic(Path.Combine(Root, "active.json"), envelope);
     }
 
-    // Neither case may reach Process.Start: the exe is not executable, and Dispatch must stop before.
+    // The release is a script that records its start, so a wrong hand-over shows.
     [Fact]
-    public void DispatchKeepsTheRunningLauncher()
+    public void DispatchHandsOverOnlyToANewerSignedRelease()
     {
-        Install(Updater.Version, Exe);
+        var marker = Path.Combine(TestEnvironment.Temp(), "started");
+        var exe = Encoding.UTF8.GetBytes($"#!/bin/sh\necho \"$1\" > '{marker}'\n");
+        Install(Updater.Version, exe, exe);
         Assert.False(Updater.Dispatch([]));
-        Install("999.0.0", Encoding.UTF8.GetBytes("some other exe"));
+        Install("999.0.0", exe, Encoding.UTF8.GetBytes("another build"));
         Assert.False(Updater.Dispatch([]));
+        Assert.False(Updater.Dispatch(["--managed"]));
+        Assert.False(File.Exists(marker));
+        if (OperatingSystem.IsWindows()) return;
+        Install("999.0.0", exe, exe);
+        Assert.True(Updater.Dispatch([]));
+        for (var i = 0; i < 100 && !File.Exists(marker); i++) Thread.Sleep(50);
+        Assert.Equal("--managed", File.ReadAllText(marker).Trim());
     }
 
     [Fact]
