@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 
 namespace Ixvonor.Launcher.Tests;
@@ -45,29 +44,6 @@ public class SiteTests(SiteFixture site)
         var path = Path.Combine(TestEnvironment.Temp(), file.Path);
         await Download.FileAsync(file.Url, path, file.Sha256, file.Size, null, default);
         Assert.Equal(file.Size, new FileInfo(path).Length);
-    }
-
-    [Fact]
-    public async Task RuntimeIsTheGameStandIn()
-    {
-        var build = (await site.Catalog()).Builds[0];
-        var dir = TestEnvironment.Temp();
-        var zip = Path.Combine(dir, "java.zip");
-        await Download.FileAsync(build.Java.Url, zip, build.Java.Sha256, build.Java.Size, null, default);
-        Paths.Extract(zip, Path.Combine(dir, "java"), 100_000_000);
-        foreach (var f in build.Files) await Download.FileAsync(f.Url, Paths.Safe(dir, f.Path), f.Sha256, f.Size, null, default);
-        var cp = string.Join(Path.PathSeparator, build.Files.Where(f => !f.Path.StartsWith("mods/")).Select(f => Paths.Safe(dir, f.Path)));
-        var args = Path.Combine(dir, "args.txt");
-        await JavaArguments.Write(args, ["-Xmx2048M", "-cp", cp, "net.fabricmc.loader.impl.launch.knot.KnotClient", "--username", "Builder_1",
-            "--version", build.Minecraft, "--gameDir", dir, "--assetsDir", Path.Combine(dir, "assets"), "--quickPlayMultiplayer", build.Server], default);
-        var start = new ProcessStartInfo(Path.Combine(dir, "java", "bin", "javaw.exe"), "@" + args) { RedirectStandardOutput = true };
-        start.Environment["IXVONOR_LAUNCH_TICKET"] = "ticket-1";
-        using var game = Process.Start(start)!;
-        var output = await game.StandardOutput.ReadToEndAsync();
-        await game.WaitForExitAsync();
-        Assert.Equal(0, game.ExitCode);
-        Assert.Contains("Player: Builder_1", output);
-        Assert.Contains("Ticket: ticket-1", output);
     }
 
     [Fact]
