@@ -19,6 +19,15 @@ public class SiteTests(SiteFixture site)
         Assert.Equal(400, (await Refused(() => Api.Call("/api/launcher/login", new { login = "", password = "x" }))).Status);
     }
 
+    // Login_Click tells a site without the launcher API by the JsonException of a non-JSON answer.
+    [Fact]
+    public async Task ApiMapsErrorsAndNonJsonAnswers()
+    {
+        var missing = await Refused(() => Api.Call("/files/nothing.jar", null));
+        Assert.Equal((404, "Файл не найден."), (missing.Status, missing.Message));
+        await Assert.ThrowsAnyAsync<JsonException>(() => Api.Call("/files/libraries/fabric-loader.jar", null));
+    }
+
     [Fact]
     public async Task MeThenRefusedAfterSignOut()
     {
