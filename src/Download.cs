@@ -19,10 +19,7 @@ public static class Download
     public static string Hash(string file, string algorithm)
     {
         using var stream = File.OpenRead(file);
-        using var hash = IncrementalHash.CreateHash(new HashAlgorithmName(algorithm));
-        var buffer = new byte[81920];
-        for (int read; (read = stream.Read(buffer)) > 0;) hash.AppendData(buffer, 0, read);
-        return Convert.ToHexStringLower(hash.GetHashAndReset());
+        return Convert.ToHexStringLower(CryptographicOperations.HashData(new HashAlgorithmName(algorithm), stream));
     }
 
     /// <summary>
@@ -41,7 +38,6 @@ public static class Download
             using (var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct))
             {
                 if (!response.IsSuccessStatusCode) throw new IOException($"Не удалось скачать {name}: ошибка {(int)response.StatusCode}.");
-                if (response.Content.Headers.ContentLength > size) throw new InvalidDataException($"Файл {name} больше, чем указано в каталоге.");
                 using var input = await response.Content.ReadAsStreamAsync(ct);
                 using var output = File.Create(temp);
                 var buffer = new byte[81920];

@@ -80,7 +80,7 @@ public static class Program
         });
         signed.MapPost("/api/launcher/ticket", (HttpContext c, TicketBody b) =>
             string.IsNullOrWhiteSpace(b.Server) ? Error(400, "Не указан сервер.")
-                : Results.Json(store.Ticket(Who(c), b.Server.Trim())));
+                : Results.Json(Store.Ticket()));
         Atlas.Map(signed, store);
 
         app.Run();

@@ -30,7 +30,6 @@ public sealed class Store
     public AtlasData Atlas { get; }
     readonly Dictionary<string, Account> tokens = [];
     readonly Dictionary<string, byte[]> skins = [];
-    readonly Dictionary<string, (string Nick, string Server, string Session)> tickets = [];
 
     public Store(string data)
     {
@@ -65,10 +64,5 @@ public sealed class Store
 
     public byte[]? Skin(string key) { lock (this) return skins.GetValueOrDefault(key); }
 
-    public object Ticket(Account a, string server)
-    {
-        var (ticket, session) = (Random(), Random());
-        lock (this) tickets[ticket] = (a.Nick, server, session);
-        return new { ticket, session };
-    }
+    public static object Ticket() => new { ticket = Random(), session = Random() };
 }
