@@ -7,7 +7,7 @@ using System.Text.Json;
 
 namespace Ixvonor.Launcher.Tests;
 
-public partial class PathsTests
+public class PathsTests
 {
     [Fact]
     public void SafeRefusesAnEscapeAndAcceptsNested()
@@ -46,7 +46,7 @@ public partial class PathsTests
 public class DownloadTests
 {
     /// <summary>Answers every request with the same body, on 127.0.0.1.</summary>
-    sealed class Site : IDisposable
+    internal sealed class Site : IDisposable
     {
         readonly HttpListener listener = new();
         int requests;
@@ -197,6 +197,39 @@ public class UpdaterTests
         Assert.Equal("--managed", File.ReadAllText(marker).Trim());
     }
 
+    /// <summary>Applies a signed catalog naming version, whose release zip is served here and answers --ready with answer.</summary>
+    static async Task<bool> Apply(string version, string answer)
+    {
+        // A real release keeps running after it marks itself ready; the script waits a moment likewise.
+        var exe = Encoding.UTF8.GetBytes($"#!/bin/sh\nprintf %s '{answer}' > \"$3.tmp\" && mv \"$3.tmp\" \"$3\"\nsleep 1\n");
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        {
+            var entry = archive.CreateEntry("Ixvonor.exe");
+            entry.ExternalAttributes = 0b111_101_101 << 16;
+            using var stream = entry.Open();
+            stream.Write(exe);
+        }
+        using var site = new DownloadTests.Site(zip.ToArray());
+        var catalog = JsonSerializer.Deserialize<Catalog>(SignedCatalogTests.Catalog(version, Convert.ToHexStringLower(SHA256.HashData(exe))), Api.Json)!;
+        catalog = catalog with { Launcher = catalog.Launcher with { Url = site.Url + "launcher.zip", Sha256 = Convert.ToHexStringLower(SHA256.HashData(zip.ToArray())), Size = zip.Length } };
+        var envelope = SignedCatalogTests.Sign(JsonSerializer.Serialize(catalog, Api.Json));
+        return await Updater.Apply(SignedCatalog.Read(envelope), envelope, new Progress<string>(), default);
+    }
+
+    static string Active() => SignedCatalog.Read(File.ReadAllText(Path.Combine(Root, "active.json"))).Launcher.Version;
+
+    // The failing case comes last: it takes InstanceLock again, and a later Release on another thread would throw.
+    [Fact]
+    public async Task ApplyActivatesOnlyAReleaseAnsweringItsVersion()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        Assert.True(await Apply("500.0.0", "500.0.0"));
+        Assert.Equal("500.0.0", Active());
+        await Assert.ThrowsAsync<InvalidDataException>(() => Apply("600.0.0", "1.0.0"));
+        Assert.Equal("500.0.0", Active());
+    }
+
     [Fact]
     public void MarkReadyWritesOnlyInsideTheLauncherFolder()
     {
@@ -205,5 +238,18 @@ public class UpdaterTests
         var ready = Path.Combine(Root, "ready-x.txt");
         Updater.MarkReady(["--managed", "--ready", ready]);
         Assert.Equal(Updater.Version, File.ReadAllText(ready));
+    }
+}
+
+public class StorageTests
+{
+    [Fact]
+    public void SettingsReadBackAndAnUnreadableFileGivesTheDefaults()
+    {
+        var saved = new Settings(TestEnvironment.Temp(), 6144, "creative", true);
+        Storage.Save(saved);
+        Assert.Equal(saved, Storage.Settings());
+        File.WriteAllText(Path.Combine(Paths.Home, "settings.json"), "{not json");
+        Assert.Equal(new Settings(Path.Combine(Paths.Home, "instances"), 4096, "main", false), Storage.Settings());
     }
 }
