@@ -75,7 +75,7 @@ public class DownloadTests
     }
 
     static readonly byte[] Body = Encoding.UTF8.GetBytes("the file the catalog lists");
-    static string Sha(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
+    internal static string Sha(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
 
     [Fact]
     public async Task GoodFileIsDownloadedThenKept()
@@ -169,7 +169,7 @@ public class UpdaterTests
     /// <summary>Writes a signed active.json for version, naming signed's hash, and exe at its release path.</summary>
     static void Install(string version, byte[] exe, byte[] signed)
     {
-        var envelope = SignedCatalogTests.Sign(SignedCatalogTests.Catalog(version, Convert.ToHexStringLower(SHA256.HashData(signed))));
+        var envelope = SignedCatalogTests.Sign(SignedCatalogTests.Catalog(version, DownloadTests.Sha(signed)));
         var release = Path.Combine(Root, "releases", version);
         Directory.CreateDirectory(release);
         var file = Path.Combine(release, "Ixvonor.exe");
@@ -210,9 +210,10 @@ public class UpdaterTests
             using var stream = entry.Open();
             stream.Write(exe);
         }
-        using var site = new DownloadTests.Site(zip.ToArray());
-        var catalog = JsonSerializer.Deserialize<Catalog>(SignedCatalogTests.Catalog(version, Convert.ToHexStringLower(SHA256.HashData(exe))), Api.Json)!;
-        catalog = catalog with { Launcher = catalog.Launcher with { Url = site.Url + "launcher.zip", Sha256 = Convert.ToHexStringLower(SHA256.HashData(zip.ToArray())), Size = zip.Length } };
+        var release = zip.ToArray();
+        using var site = new DownloadTests.Site(release);
+        var catalog = JsonSerializer.Deserialize<Catalog>(SignedCatalogTests.Catalog(version, DownloadTests.Sha(exe)), Api.Json)!;
+        catalog = catalog with { Launcher = catalog.Launcher with { Url = site.Url + "launcher.zip", Sha256 = DownloadTests.Sha(release), Size = release.Length } };
         var envelope = SignedCatalogTests.Sign(JsonSerializer.Serialize(catalog, Api.Json));
         return await Updater.Apply(SignedCatalog.Read(envelope), envelope, new Progress<string>(), default);
     }
