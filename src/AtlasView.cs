@@ -33,7 +33,7 @@ public sealed class AtlasView : Grid, IDisposable {
     private readonly TextBox x = new(), y = new() { Text = "64" }, z = new();
     private readonly TextBox playerSearch = new();
     private readonly TextBlock feedback = new() { TextWrapping = TextWrapping.Wrap, Foreground = Brushes.DarkSeaGreen };
-    private readonly StackPanel recipientPanel = new();
+    private readonly StackPanel recipientPanel = new() { Visibility = Visibility.Collapsed };
     private readonly HashSet<string> recipients = [];
     private readonly DispatcherTimer poll = new() { Interval = TimeSpan.FromSeconds(5) };
     private readonly DispatcherTimer debounce = new() { Interval = TimeSpan.FromMilliseconds(120) };
@@ -129,12 +129,12 @@ public sealed class AtlasView : Grid, IDisposable {
         search.TextChanged += (_, _) => { debounce.Stop(); debounce.Start(); };
         // The timer is stopped first because a DispatcherTimer keeps ticking until stopped.
         debounce.Tick += (_, _) => { debounce.Stop(); List(); };
-        // Changing dimension resets the map view before loading, so the old viewport bounds are
-        // not used for the new world.
-        dimension.SelectionChanged += async (_, _) => { map.Reset(); await Refresh(); };
-        visible.Click += async (_, _) => await Settings();
-        explore.Click += async (_, _) => await Settings();
         if (!preview) {
+            // Changing dimension resets the map view before loading, so the old viewport bounds are
+            // not used for the new world.
+            dimension.SelectionChanged += async (_, _) => { map.Reset(); await Refresh(); };
+            visible.Click += async (_, _) => await Settings();
+            explore.Click += async (_, _) => await Settings();
             // Map pan and zoom only restart a 200 ms timer, so a drag triggers one state request
             // after it settles rather than one per movement.
             map.Changed += () => { debounceRefresh.Stop(); debounceRefresh.Start(); };

@@ -92,7 +92,8 @@ public sealed class ShaderComparison : StackPanel
         // the download runs; the result is still saved under the captured scene.
         string requested = currentScene, requestedFolder = folder;
         PreviewPair? pair = (shader.Previews ?? []).FirstOrDefault(p => p.Scene == requested);
-        if (pair == null) return;
+        // A pair already in place, the user's own or one fetched earlier, is kept.
+        if (pair == null || (File.Exists(Paths.Safe(requestedFolder, "before.png")) && File.Exists(Paths.Safe(requestedFolder, "after.png")))) return;
         try
         {
             Directory.CreateDirectory(requestedFolder);
@@ -238,7 +239,7 @@ public static class Updater
         string file = Paths.Safe(Root, Path.GetFileName(args[i + 1]));
         if (Path.GetFullPath(file) != Path.GetFullPath(args[i + 1]) || !Path.GetFileName(file).StartsWith("ready-"))
             throw new InvalidDataException();
-        File.WriteAllText(file, Version);
+        Paths.Atomic(file, Version);
     }
     public static void RefreshIcon()
     {

@@ -304,8 +304,7 @@ public record GamePreferences
     public string Summary(BuildSpec b)
     {
         var shader = (b.Shaders ?? []).FirstOrDefault(s => s.Id == Shader)?.Name ?? "Без шейдеров";
-        // The count adds every base file to the selected mods, so it is a file total, not only
-        // mods.
-        return $"{Profiles[Profile]} · {Priorities[Priority]} · {shader} · {b.Files.Length + Selected(b).Length} модов";
+        // The count is the base files under mods/ plus the selected optional mods.
+        return $"{Profiles[Profile]} · {Priorities[Priority]} · {shader} · {b.Files.Count(f => f.Path.StartsWith("mods/")) + Selected(b).Length} модов";
     }
 }

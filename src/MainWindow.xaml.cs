@@ -209,7 +209,7 @@ public partial class MainWindow : Window
             settings = settings with { Build = build.Id }; Storage.Save(settings);
             Description.Text = build.Description;
             ServerAddress.Text = build.Server;
-            BuildDetails.Text = $"Minecraft {build.Minecraft} · Fabric {build.Fabric}\n{build.Files.Length} модов · обновления автоматически";
+            BuildDetails.Text = $"Minecraft {build.Minecraft} · Fabric {build.Fabric}\n{build.Files.Count(f => f.Path.StartsWith("mods/"))} модов · обновления автоматически";
             UpdateTuningSummary(build);
             // Warming is skipped while another operation runs or the game is open. Otherwise it
             // would dispose a plan that is still in use.
