@@ -70,17 +70,17 @@ public sealed class AtlasSurface : FrameworkElement
         motion.Stop(); if(motionHandler is not null)
             motion.Tick -=motionHandler;
         var start=(cx,cz);
-        var endAt=DateTime.UtcNow;
+        var startedAt=DateTime.UtcNow;
         motionHandler=(_,_)=>{
             // With client animation disabled the flight jumps straight to the target on the first
             // tick.
-            double useful=SystemParameters.ClientAreaAnimation?Math.Min(1,(DateTime.UtcNow-endAt).TotalMilliseconds/350):1;
-            // Cubic ease-out: at half the 350 ms, progress is 1-0.5^3 = 0.875.
-            double eased=1-Math.Pow(1-useful,3);
+            double progress=SystemParameters.ClientAreaAnimation?Math.Min(1,(DateTime.UtcNow-startedAt).TotalMilliseconds/350):1;
+            // Cubic ease-out: at half the 350 ms, eased is 1-0.5^3 = 0.875.
+            double eased=1-Math.Pow(1-progress,3);
             cx=start.cx+(x-start.cx)*eased;
             cz=start.cz+(z-start.cz)*eased;
             InvalidateVisual();
-            if(useful>=1)
+            if(progress>=1)
             {
                 motion.Stop();
                 motion.Tick-=motionHandler;
@@ -110,7 +110,7 @@ public sealed class AtlasSurface : FrameworkElement
         // The extra 0.2 pixel overlaps neighbours to hide seams between tiles.
         foreach(var t in tiles){var p=At(t.cx*16,t.cz*16);dc.DrawImage(t.bitmap,new Rect(p.X,p.Y,16*scale+.2,16*scale+.2));}
         foreach(var m in Markers){var p=At(m.X,m.Z);dc.DrawEllipse(m.Audience=="private"?Brushes.LightSteelBlue:Brushes.YellowGreen,new Pen(Brushes.Black,1),p,5,5);Label(dc,m.Name.Length>20?m.Name[..19]+"…":m.Name,new Point(p.X+10,p.Y-8));}
-        if(players.ValueKind==JsonValueKind.Array)foreach(var p0 in players.EnumerateArray()){var p=At(p0.GetProperty("x").GetInt32(),p0.GetProperty("z").GetInt32());var key=AtlasHeads.Key(p0);var head=heads.GetValueOrDefault(key,AtlasHeads.Default);var r=new Rect(Math.Round(p.X-12),Math.Round(p.Y-12),24,24);dc.DrawRectangle(new SolidColorBrush(Color.FromRgb(16,23,19)),new Pen(Brushes.YellowGreen,1),new Rect(r.X-2,r.Y-2,28,28));dc.DrawImage(head,r);Label(dc,p0.GetProperty("nick").GetString()!,new Point(r.Right+10,r.Y+4));}
+        if(players.ValueKind==JsonValueKind.Array)foreach(var player in players.EnumerateArray()){var p=At(player.GetProperty("x").GetInt32(),player.GetProperty("z").GetInt32());var key=AtlasHeads.Key(player);var head=heads.GetValueOrDefault(key,AtlasHeads.Default);var r=new Rect(Math.Round(p.X-12),Math.Round(p.Y-12),24,24);dc.DrawRectangle(new SolidColorBrush(Color.FromRgb(16,23,19)),new Pen(Brushes.YellowGreen,1),new Rect(r.X-2,r.Y-2,28,28));dc.DrawImage(head,r);Label(dc,player.GetProperty("nick").GetString()!,new Point(r.Right+10,r.Y+4));}
         Label(dc,$"X {(int)cx} · Z {(int)cz}  · Неизвестное скрыто туманом",new Point(12,ActualHeight-26));
         var picked=At(PickedX,PickedZ);dc.DrawLine(new Pen(Brushes.YellowGreen,1),new Point(picked.X-6,picked.Y),new Point(picked.X+6,picked.Y));dc.DrawLine(new Pen(Brushes.YellowGreen,1),new Point(picked.X,picked.Y-6),new Point(picked.X,picked.Y+6));
     }

@@ -105,8 +105,8 @@ public sealed class AtlasView : Grid, IDisposable {
         Field(form, "Название · до 32 символов", name);
         Field(form, "Описание · показываем при наведении", description);
         UniformGrid grid = new() { Columns = 3 };
-        foreach ((string guide, TextBox box) in (IEnumerable<(string, TextBox)>)[("X", x), ("Y", y), ("Z", z)]) {
-            StackPanel p = new() { Margin = new(0, 0, 6, 0) }; Field(p, guide, box); grid.Children.Add(p);
+        foreach ((string label, TextBox box) in (IEnumerable<(string, TextBox)>)[("X", x), ("Y", y), ("Z", z)]) {
+            StackPanel p = new() { Margin = new(0, 0, 6, 0) }; Field(p, label, box); grid.Children.Add(p);
         }
         form.Children.Add(grid);
         audience.ItemsSource = new[] { "Только мне", "Всем игрокам", "Выбранным игрокам" };

@@ -297,13 +297,13 @@ public partial class MainWindow : Window
             OpenLogButton.Visibility = Visibility.Collapsed;
             SafeLaunchButton.Visibility = Visibility.Collapsed;
             var started = await installer.LaunchPrepared(plan, build.Server, token);
-            var current = started; game = current.Process;
+            game = started.Process;
             // The exit is awaited off the UI thread. All UI and state changes go back through the
             // Dispatcher.
             _ = Task.Run(async () =>
             {
                 int code;
-                try { code = await current.Completion; }
+                try { code = await started.Completion; }
                 catch { code = -1; }
                 Dispatcher.Invoke(() =>
                 {
@@ -324,7 +324,7 @@ public partial class MainWindow : Window
                     catch { }
                     SafeLaunchButton.Visibility = code == 0 ? Visibility.Collapsed : Visibility.Visible;
                     OpenLogButton.Visibility = code == 0 ? Visibility.Collapsed : Visibility.Visible;
-                    SetStatus(code == 0 ? "Игра закрыта. До следующей встречи." : GameProcess.Failure(code)); Buttons(); current.Process.Dispose();
+                    SetStatus(code == 0 ? "Игра закрыта. До следующей встречи." : GameProcess.Failure(code)); Buttons(); started.Process.Dispose();
                 });
             });
             SetStatus("Minecraft запущен. Хорошей игры!");
