@@ -304,7 +304,9 @@ public record GamePreferences
     public string Summary(BuildSpec b)
     {
         var shader = (b.Shaders ?? []).FirstOrDefault(s => s.Id == Shader)?.Name ?? "Без шейдеров";
-        // The count is the base files under mods/ plus the selected optional mods.
-        return $"{Profiles[Profile]} · {Priorities[Priority]} · {shader} · {b.Files.Count(f => f.Path.StartsWith("mods/")) + Selected(b).Length} модов";
+        return $"{Profiles[Profile]} · {Priorities[Priority]} · {shader} · {ModCount(b)} модов";
     }
+
+    // The base files under mods/ plus the selected optional mods.
+    public int ModCount(BuildSpec b) => b.Files.Count(f => f.Path.StartsWith("mods/")) + Selected(b).Length;
 }

@@ -526,8 +526,7 @@ public partial class MainWindow : Window
         {
             var prefs = GamePreferences.Load(build.Id);
             TuningSummary.Text = prefs.Summary(build);
-            // The mod count is the required files under mods/ plus the optional mods the user selected.
-            BuildDetails.Text = $"Minecraft {build.Minecraft} · Fabric {build.Fabric}\n{build.Files.Count(f => f.Path.StartsWith("mods/")) + prefs.Selected(build).Length} модов · обновления автоматически";
+            BuildDetails.Text = $"Minecraft {build.Minecraft} · Fabric {build.Fabric}\n{prefs.ModCount(build)} модов · обновления автоматически";
         }
         catch { TuningSummary.Text = "Проверь выбор модов и шейдеров."; }
     }
